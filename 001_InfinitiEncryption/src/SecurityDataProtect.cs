@@ -1,4 +1,4 @@
-using Cybevex.Model;
+using Intelledox.Model;
 
 namespace Infiniti.Encryption
 {
