@@ -24,7 +24,7 @@ using Intelledox.Model;
 using System.IO;
 using Microsoft.AspNet.Identity;
 using Microsoft.Extensions.Configuration;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Microsoft.Owin.Security;
 using Aspose.BarCode;
 using Aspose.BarCode.Generation;
@@ -1398,7 +1398,7 @@ namespace Infiniti.MvcControllers
 
             if (userCount > 1)
             {
-                if (systemName.EqualsIgnoreCase("Intelledox Infiniti"))
+                if (systemName.EqualsIgnoreCase("Cybevex Infiniti"))
                 {
                     systemName = GlobalOptionsController.GetLicenseHolder(userInfo.BusinessUnitGuid, false);
                 }

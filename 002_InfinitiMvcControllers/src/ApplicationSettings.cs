@@ -5,16 +5,16 @@ using System.IO;
 using System.Text;
 using System.Web;
 using System.Web.Mvc;
-using Cybevex.Model;
+using Intelledox.Model;
 
 namespace Infiniti.MvcControllers
 {
     using System.Linq;
 
-    using Cybevex.Controller;
+    using Intelledox.Controller;
 
     using Microsoft.Extensions.Configuration;
-    using Microsoft.Practices.ServiceLocation;
+    using CommonServiceLocator;
 
     using Microsoft.Security.Application;
 

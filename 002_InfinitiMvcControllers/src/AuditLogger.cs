@@ -1,4 +1,4 @@
-using Cybevex.Controller;
+using Intelledox.Controller;
 using System;
 using System.Web;
 using System.Diagnostics.CodeAnalysis;

@@ -6,7 +6,6 @@ using System.Web.Mvc;
 using Infiniti.Encryption;
 using Intelledox.Auth;
 using Intelledox.Common;
-using Intelledox.Common.Web.Model;
 using Intelledox.Controller;
 using Intelledox.DataObjects;
 using Intelledox.Model;

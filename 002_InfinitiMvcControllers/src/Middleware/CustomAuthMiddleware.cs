@@ -1,10 +1,10 @@
 using Infiniti.Encryption;
 using Infiniti.MvcControllers.Resources;
-using Cybevex.Auth;
-using Cybevex.Controller;
-using Cybevex.ExtensionService;
-using Cybevex.Extension.IdentityExtension;
-using Cybevex.Model;
+using Intelledox.Auth;
+using Intelledox.Controller;
+using Intelledox.ExtensionService;
+using Intelledox.Extension.IdentityExtension;
+using Intelledox.Model;
 using Microsoft.AspNet.Identity;
 using Microsoft.Owin;
 using System;
@@ -173,7 +173,7 @@ namespace Infiniti.MvcControllers.Middleware
             SessionProperties.ClearSessionCookie();
             SessionProperties.SignIn(userInfo, ident, ApplicationSettings.LocationApiUrl);
 
-            Cybevex.Controller.UserController.ClearInvalidLogonAttempts(userInfo.UserGuid);
+            Intelledox.Controller.UserController.ClearInvalidLogonAttempts(userInfo.UserGuid);
             AuditLogger.LogEvent(userInfo.UserGuid, "Login User - " + AuditLogger.AppName + " - Forms Authentication", "");
         }
 
@@ -200,7 +200,7 @@ namespace Infiniti.MvcControllers.Middleware
                 SessionProperties.SignIn(userInfo, true, ApplicationSettings.LocationApiUrl);
             }
 
-            Cybevex.Controller.UserController.ClearInvalidLogonAttempts(userInfo.UserGuid);
+            Intelledox.Controller.UserController.ClearInvalidLogonAttempts(userInfo.UserGuid);
             AuditLogger.LogEvent(userInfo.UserGuid, "Login User - " + AuditLogger.AppName + " - Forms Authentication", "");
         }
 

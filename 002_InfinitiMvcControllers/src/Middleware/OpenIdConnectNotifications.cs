@@ -37,7 +37,7 @@ namespace Infiniti.MvcControllers.Middleware
             // issuing its own sign-in.
             if (AccountController.ClaimsTransformAndLogin(ident, "", listenerContext))
             {
-                Cybevex.Auth.SessionProperties.ClearSessionCookie();
+                Intelledox.Auth.SessionProperties.ClearSessionCookie();
 
                 if (context.Request.Cookies["TempId"] != null)
                 {

@@ -1,0 +1,1 @@
+<%@ Application Inherits="Infiniti.Web.MvcApplication" Language="C#" %>
