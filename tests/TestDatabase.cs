@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Web;
+using CommonServiceLocator;
+using Intelledox;
+using Intelledox.Controller;
+using Microsoft.Extensions.Configuration;
+using Xunit;
+
+namespace Security.Tests
+{
+    [CollectionDefinition("Database")]
+    public class DatabaseCollection : ICollectionFixture<TestDatabase>
+    {
+    }
+
+    /// <summary>
+    /// Shared by the tests on the database: the configuration through the service locator, and
+    /// tenants and users with new names, so the tests can run again on the same database.
+    /// </summary>
+    public class TestDatabase
+    {
+        public TestDatabase()
+        {
+            var configuration = new ConfigurationBuilder()
+                .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
+                .AddJsonFile("appsettings.json")
+                .Build();
+            ServiceLocator.SetLocatorProvider(() => new Locator(configuration));
+            // Lets System.Web read its (empty) configuration outside a web host, as new HttpCookie does.
+            AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+        }
+
+        public static Guid CreateTenant()
+        {
+            var tenant = Guid.NewGuid();
+            Db.Execute("insert into business_unit (business_unit_guid, identify_business_unit, name, tenant_key) "
+                + "select @p0, max(identify_business_unit) + 1, @p1, @p2 from business_unit", tenant, "Test " + tenant, new byte[32]);
+            return tenant;
+        }
+
+        public static int Buid(Guid tenant)
+        {
+            return BusinessUnitController.GetBusinessUnit(tenant).IdentifyBusinessUnit;
+        }
+
+        public static void SetOption(Guid tenant, string name, string value)
+        {
+            Db.Execute("insert into global_options values (@p0, @p1, @p2) on conflict (business_unit_guid, option_code) "
+                + "do update set option_value = excluded.option_value", tenant, name, value);
+        }
+
+        /// <summary>
+        /// A new user of the tenant with that password, as the library reads it back.
+        /// </summary>
+        public static Intelledox.Model.User CreateUser(Guid tenant, string password = "Start123")
+        {
+            var user = new Intelledox.DataObjects.User("user" + Guid.NewGuid().ToString("N"), password) { BusinessUnitGuid = tenant };
+            bool exceedsLicenseLimit = false;
+            user.Update(ref exceedsLicenseLimit);
+            return UserController.GetUser(user.UserGuid);
+        }
+
+        /// <summary>
+        /// Sets a column of the user's row, e.g. Change(user, "disabled", true).
+        /// </summary>
+        public static void Change(Intelledox.Model.User user, string column, object value)
+        {
+            Db.Execute("update app_user set " + column + " = @p1 where user_guid = @p0", user.UserGuid, value);
+        }
+
+        /// <summary>
+        /// Makes a request to http://localhost/ with that query the current one.
+        /// </summary>
+        public static HttpContext SetRequest(string query = "")
+        {
+            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", query), new HttpResponse(new StringWriter()));
+            return HttpContext.Current;
+        }
+
+        private class Locator : ServiceLocatorImplBase
+        {
+            private readonly IConfigurationRoot m_Configuration;
+
+            public Locator(IConfigurationRoot configuration)
+            {
+                m_Configuration = configuration;
+            }
+
+            protected override object DoGetInstance(Type serviceType, string key)
+            {
+                return m_Configuration;
+            }
+
+            protected override IEnumerable<object> DoGetAllInstances(Type serviceType)
+            {
+                return new object[] { m_Configuration };
+            }
+        }
+    }
+}
