@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Claims;
 using System.Web;
+using System.Web.Helpers;
 using System.Web.Mvc;
 using System.Web.Routing;
 using CommonServiceLocator;
@@ -33,6 +35,9 @@ namespace Infiniti.Web
                 .AddJsonFile("appsettings.json")
                 .Build();
             ServiceLocator.SetLocatorProvider(() => new ConfigurationLocator(configuration));
+
+            // Signed-in identities are told apart by the user guid claim.
+            AntiForgeryConfig.UniqueClaimTypeIdentifier = ClaimTypes.NameIdentifier;
 
             AuditLogger.AppName = "Produce";
             AuditLogger.SetupLogger();

@@ -1185,14 +1185,14 @@ namespace Infiniti.MvcControllers
             model.Themes = new List<SelectListItem>();
             model.Themes.Add(new SelectListItem());
 
-            if (Directory.Exists(Server.MapPath("App_Themes")))
+            if (Directory.Exists(Server.MapPath("~/App_Themes")))
             {
-                foreach (string strDir in Directory.GetDirectories(Server.MapPath("App_Themes"), "*", SearchOption.TopDirectoryOnly))
+                foreach (string strDir in Directory.GetDirectories(Server.MapPath("~/App_Themes"), "*", SearchOption.TopDirectoryOnly))
                 {
                     model.Themes.Add(new SelectListItem()
                     {
-                        Text = strDir.Substring(strDir.LastIndexOf('\\') + 1, strDir.Length - strDir.LastIndexOf('\\') - 1),
-                        Value = strDir.Substring(strDir.LastIndexOf('\\') + 1, strDir.Length - strDir.LastIndexOf('\\') - 1)
+                        Text = Path.GetFileName(strDir),
+                        Value = Path.GetFileName(strDir)
                     });
                 }
             }
@@ -1701,7 +1701,7 @@ namespace Infiniti.MvcControllers
             if (!string.IsNullOrEmpty(message))
             {
                 string strMessage = "User Guid: " + userModel.UserGuid + " | User Name: " + userModel.Username + message;
-                AuditLogger.LogEvent("Edit User Roles and Groups", strMessage);
+                AuditLogger.LogEvent(userModel.UserGuid, "Edit User Roles and Groups", strMessage);
             }
             identity.TryRemoveClaim(identity.FindFirst(ClaimTypes.NameIdentifier));
             identity.AddClaims(claimsIdentity.Claims);

@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.IO;
+using System.Net.Configuration;
 using System.Net.Mail;
 using System.Web;
 
@@ -19,11 +21,14 @@ namespace Intelledox.Common
             using (var client = new SmtpClient())
             using (var message = new MailMessage(new MailAddress(from, fromName), new MailAddress(to)) { Subject = subject, Body = body, IsBodyHtml = true })
             {
-                // A pickup folder given relative to the application lies in the application's folder.
-                if (client.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory && !Path.IsPathRooted(client.PickupDirectoryLocation))
+                // Mono's SmtpClient does not read the delivery method of the configuration; a pickup
+                // folder given relative to the application lies in the application's folder.
+                var settings = (SmtpSection)ConfigurationManager.GetSection("system.net/mailSettings/smtp");
+                if (settings.DeliveryMethod == SmtpDeliveryMethod.SpecifiedPickupDirectory)
                 {
+                    client.DeliveryMethod = settings.DeliveryMethod;
                     client.PickupDirectoryLocation = Directory.CreateDirectory(
-                        Path.Combine(HttpRuntime.AppDomainAppPath, client.PickupDirectoryLocation)).FullName;
+                        Path.Combine(HttpRuntime.AppDomainAppPath, settings.SpecifiedPickupDirectory.PickupDirectoryLocation)).FullName;
                 }
                 client.Send(message);
             }
