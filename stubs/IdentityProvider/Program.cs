@@ -1,13 +1,14 @@
 // Stands in for an OpenID Connect identity provider (a sign-in service): implicit flow with form post.
 using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.IdentityModel.Tokens.Jwt;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Security.Claims;
 using System.Text;
 using System.Web;
-using Microsoft.IdentityModel.Protocols;
+using Microsoft.IdentityModel.Tokens;
 
 namespace IdentityProvider
 {
@@ -63,27 +64,15 @@ namespace IdentityProvider
         /// </summary>
         private static string PostBack(NameValueCollection values, string issuer, string secret)
         {
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-            var payload = new Dictionary<string, object>
-            {
-                ["iss"] = issuer,
-                ["aud"] = values["client_id"],
-                ["iat"] = now,
-                ["exp"] = now + 3600,
-                ["nonce"] = values["nonce"],
-            };
-            foreach (var name in m_Claims.Where(n => !string.IsNullOrEmpty(values[n])))
-            {
-                payload[name] = values[name];
-            }
-
-            if (payload.ContainsKey("roles"))
-            {
-                payload["roles"] = values["roles"].Split(',').Select(r => r.Trim()).Where(r => r.Length > 0).ToArray();
-            }
+            var claims = m_Claims.Where(n => n != "roles" && !string.IsNullOrEmpty(values[n])).Select(n => new Claim(n, values[n]))
+                .Concat((values["roles"] ?? "").Split(',').Select(r => r.Trim()).Where(r => r.Length > 0).Select(r => new Claim("roles", r)))
+                .Concat(new[] { new Claim("nonce", values["nonce"] ?? "") });
+            var idToken = new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken(issuer, values["client_id"], claims,
+                DateTime.UtcNow, DateTime.UtcNow.AddHours(1),
+                new SigningCredentials(new SymmetricSecurityKey(Encoding.UTF8.GetBytes(secret)), SecurityAlgorithms.HmacSha256)));
 
             return "<form method=\"post\" action=\"" + WebUtility.HtmlEncode(values["redirect_uri"]) + "\">" +
-                Input("id_token", Jwt.Encode(payload, secret), "hidden") +
+                Input("id_token", idToken, "hidden") +
                 Input("access_token", Guid.NewGuid().ToString("N"), "hidden") +
                 Input("state", values["state"], "hidden") +
                 "<button type=\"submit\">Continue</button></form><script>document.forms[0].submit();</script>";

@@ -1,9 +1,7 @@
 // Stand-in for Microsoft.Owin.Security.OpenIdConnect's middleware (the package is not served here).
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Collections.Specialized;
-using System.Globalization;
+using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Security.Claims;
 using System.Text;
@@ -11,6 +9,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Security;
 using Microsoft.IdentityModel.Protocols;
+using Microsoft.IdentityModel.Tokens;
 using Microsoft.Owin.Security.Notifications;
 
 namespace Microsoft.Owin.Security.OpenIdConnect
@@ -111,23 +110,21 @@ namespace Microsoft.Owin.Security.OpenIdConnect
         /// </summary>
         private ClaimsIdentity Validate(string idToken, string nonce)
         {
-            var payload = Jwt.Decode(idToken, m_Options.ClientSecret);
-            var issuer = (string)payload["iss"];
-            if (issuer != m_Options.Authority || !Values(payload["aud"]).Contains(m_Options.ClientId) ||
-                DateTimeOffset.FromUnixTimeSeconds(Convert.ToInt64(payload["exp"])) < DateTimeOffset.UtcNow.AddMinutes(-5) ||
-                nonce == null || (string)payload["nonce"] != nonce)
+            var handler = new JwtSecurityTokenHandler();
+            handler.InboundClaimTypeMap.Clear();
+            var principal = handler.ValidateToken(idToken, new TokenValidationParameters
+            {
+                ValidIssuer = m_Options.Authority,
+                ValidAudience = m_Options.ClientId,
+                IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(m_Options.ClientSecret)),
+                AuthenticationType = m_Options.SignInAsAuthenticationType,
+            }, out SecurityToken token);
+            if (nonce == null || ((JwtSecurityToken)token).Payload.Nonce != nonce)
             {
                 throw new InvalidOperationException("The token was not issued for this sign-in.");
             }
 
-            var claims = payload.SelectMany(p => Values(p.Value).Select(v => new Claim(p.Key, v, ClaimValueTypes.String, issuer)));
-            return new ClaimsIdentity(claims, m_Options.SignInAsAuthenticationType);
-        }
-
-        private static IEnumerable<string> Values(object value)
-        {
-            var list = value is string ? null : value as IEnumerable;
-            return (list?.Cast<object>() ?? new[] { value }).Select(v => Convert.ToString(v, CultureInfo.InvariantCulture));
+            return (ClaimsIdentity)principal.Identity;
         }
 
         private static CookieOptions NonceCookieOptions(IOwinContext context)
