@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Web;
 using CommonServiceLocator;
@@ -27,7 +26,7 @@ namespace Security.Tests
                 .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
                 .AddJsonFile("appsettings.json")
                 .Build();
-            ServiceLocator.SetLocatorProvider(() => new Locator(configuration));
+            ServiceLocator.SetLocatorProvider(() => new Infiniti.Web.ConfigurationLocator(configuration));
             // Lets System.Web read its (empty) configuration outside a web host, as new HttpCookie does.
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
@@ -78,26 +77,6 @@ namespace Security.Tests
         {
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", query), new HttpResponse(new StringWriter()));
             return HttpContext.Current;
-        }
-
-        private class Locator : ServiceLocatorImplBase
-        {
-            private readonly IConfigurationRoot m_Configuration;
-
-            public Locator(IConfigurationRoot configuration)
-            {
-                m_Configuration = configuration;
-            }
-
-            protected override object DoGetInstance(Type serviceType, string key)
-            {
-                return m_Configuration;
-            }
-
-            protected override IEnumerable<object> DoGetAllInstances(Type serviceType)
-            {
-                return new object[] { m_Configuration };
-            }
         }
     }
 }

@@ -289,8 +289,8 @@ namespace Infiniti.MvcControllers.Middleware
             url = Uri.EscapeUriString(url);
 
             Uri absoluteUri;
-            //Absolute URI is local IF it's host is the current host
-            if (Uri.TryCreate(url, UriKind.Absolute, out absoluteUri))
+            //Absolute URI is local IF it's host is the current host (Mono reads a plain path as a file URI)
+            if (Uri.TryCreate(url, UriKind.Absolute, out absoluteUri) && !absoluteUri.IsFile)
             {
                 return string.Equals(HttpContext.Current.Request.Url.Host, absoluteUri.Host, StringComparison.OrdinalIgnoreCase);
             }
