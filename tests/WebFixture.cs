@@ -38,7 +38,11 @@ namespace Security.Tests
             MailFolder = Path.Combine(root, "004_InfinitiWeb", "App_Data", "Mail");
             for (int i = 0; !Answers(); i++)
             {
-                Assert.True(i < 120, "The web host did not answer.");
+                if (i == 120)
+                {
+                    Dispose();
+                    throw new TimeoutException("The web host did not answer.");
+                }
                 Thread.Sleep(1000);
             }
         }
