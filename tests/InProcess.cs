@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Remoting.Messaging;
 using System.Security.Claims;
 using System.Threading;
 using System.Web;
 using System.Web.Mvc;
 using System.Web.Routing;
+using System.Web.SessionState;
 using Infiniti.MvcControllers;
 using Microsoft.Owin;
 
@@ -17,10 +19,15 @@ namespace Security.Tests
     /// </summary>
     public static class InProcess
     {
-        public static HttpContext Request(string pathAndQuery, string cookies = "", ClaimsIdentity user = null)
+        /// <summary>
+        /// A request of that path and query, or of the worker request when one is given (it maps
+        /// virtual paths to files).
+        /// </summary>
+        public static HttpContext Request(string pathAndQuery, string cookies = "", ClaimsIdentity user = null, HttpWorkerRequest worker = null)
         {
             var url = new Uri(new Uri("http://localhost/"), pathAndQuery);
-            var context = new HttpContext(new HttpRequest("", url.GetLeftPart(UriPartial.Path), url.Query.TrimStart('?')), new HttpResponse(new StringWriter()));
+            var context = worker != null ? new HttpContext(worker)
+                : new HttpContext(new HttpRequest("", url.GetLeftPart(UriPartial.Path), url.Query.TrimStart('?')), new HttpResponse(new StringWriter()));
             foreach (var pair in cookies.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 var parts = pair.Split(new[] { '=' }, 2);
@@ -32,9 +39,12 @@ namespace Security.Tests
                 ["owin.RequestHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase),
                 ["owin.ResponseHeaders"] = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase),
             };
+            SessionStateUtility.AddHttpSessionStateToContext(context, new HttpSessionStateContainer("s", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseCookies, SessionStateMode.InProc, false));
             context.User = new ClaimsPrincipal(user ?? new ClaimsIdentity());
             Thread.CurrentPrincipal = context.User;
-            HttpContext.Current = context;
+            // The slot that HttpContext.Current reads, kept across awaits as the web host keeps it.
+            CallContext.LogicalSetData("c", context);
             return context;
         }
 

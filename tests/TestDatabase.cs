@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Web;
 using CommonServiceLocator;
@@ -22,14 +23,28 @@ namespace Security.Tests
     {
         public TestDatabase()
         {
-            var configuration = new ConfigurationBuilder()
-                .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
-                .AddJsonFile("appsettings.json")
-                .Build();
-            ServiceLocator.SetLocatorProvider(() => new Infiniti.Web.ConfigurationLocator(configuration));
+            Configure();
             // Lets System.Web read its (empty) configuration outside a web host, as new HttpCookie does.
             AppDomain.CurrentDomain.SetData(".appPath", AppDomain.CurrentDomain.BaseDirectory);
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
+        }
+
+        /// <summary>
+        /// Serves appsettings.json with these settings (name, value, ...) over it.
+        /// </summary>
+        public static void Configure(params string[] settings)
+        {
+            var overrides = new Dictionary<string, string>();
+            for (int i = 0; i < settings.Length; i += 2)
+            {
+                overrides[settings[i]] = settings[i + 1];
+            }
+            var configuration = new ConfigurationBuilder()
+                .SetBasePath(AppDomain.CurrentDomain.BaseDirectory)
+                .AddJsonFile("appsettings.json")
+                .AddInMemoryCollection(overrides)
+                .Build();
+            ServiceLocator.SetLocatorProvider(() => new Infiniti.Web.ConfigurationLocator(configuration));
         }
 
         public static Guid CreateTenant()

@@ -284,13 +284,11 @@ namespace Infiniti.MvcControllers.Middleware
                 return false;
             }
 
-            // Escapes the value first, so characters such as spaces do not stop the URL from
-            // parsing.
-            url = Uri.EscapeUriString(url);
-
+            // Parses the escaped value, so characters such as spaces do not stop the URL from
+            // parsing; the first characters are checked as given, a backslash not yet escaped.
             Uri absoluteUri;
             //Absolute URI is local IF it's host is the current host (Mono reads a plain path as a file URI)
-            if (Uri.TryCreate(url, UriKind.Absolute, out absoluteUri) && !absoluteUri.IsFile)
+            if (Uri.TryCreate(Uri.EscapeUriString(url), UriKind.Absolute, out absoluteUri) && !absoluteUri.IsFile)
             {
                 return string.Equals(HttpContext.Current.Request.Url.Host, absoluteUri.Host, StringComparison.OrdinalIgnoreCase);
             }
@@ -298,7 +296,7 @@ namespace Infiniti.MvcControllers.Middleware
             //Relative URI that is "safe"
             return ((url[0] == '/' && (url.Length == 1 || (url[1] != '/' && url[1] != '\\'))) ||   // "/" or "/foo" but not "//" or "/\"
                 (url.Length > 1 && url[0] == '~' && url[1] == '/')) &&    // "~/" or "~/foo"
-                Uri.IsWellFormedUriString(url, UriKind.Relative);
+                Uri.IsWellFormedUriString(Uri.EscapeUriString(url), UriKind.Relative);
         }
     }
 }
