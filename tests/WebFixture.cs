@@ -72,7 +72,7 @@ namespace Security.Tests
 
         public void Dispose()
         {
-            m_Processes.ForEach(p => p.Kill());
+            m_Processes.Where(p => !p.HasExited).ToList().ForEach(p => p.Kill());
         }
 
         /// <summary>
