@@ -42,6 +42,7 @@ namespace Intelledox.DataObjects
         private string m_Password;
         private bool m_PasswordChanged;
         private string m_Salt = "";
+        private List<UserGroup> m_UserGroups;
 
         public User()
         {
@@ -95,11 +96,11 @@ namespace Intelledox.DataObjects
         public string Timezone { get; set; }
 
         /// <summary>
-        /// The user's groups.
+        /// The user's groups, read once per load.
         /// </summary>
-        public List<UserGroup> UserGroups => Db.Query("select g.group_id, g.name, m.is_default from user_group g "
+        public List<UserGroup> UserGroups => m_UserGroups ?? (m_UserGroups = Db.Query("select g.group_id, g.name, m.is_default from user_group g "
             + "join user_group_member m on m.group_id = g.group_id where m.user_guid = @p0 order by g.name",
-            record => new UserGroup { ID = (int)record[0], Name = (string)record[1], IsDefault = (bool)record[2] }, UserGuid);
+            record => new UserGroup { ID = (int)record[0], Name = (string)record[1], IsDefault = (bool)record[2] }, UserGuid));
 
         public void Load(int id, IDTypeEnum idType)
         {
@@ -124,6 +125,7 @@ namespace Intelledox.DataObjects
             }, id);
             m_Password = null;
             m_PasswordChanged = false;
+            m_UserGroups = null;
         }
 
         /// <summary>
