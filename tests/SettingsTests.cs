@@ -1,5 +1,4 @@
 using System;
-using System.Web;
 using Intelledox.Common.Web;
 using Intelledox.Controller;
 using Intelledox.Model;
@@ -56,10 +55,10 @@ namespace Security.Tests
             Guid tenant = TestDatabase.CreateTenant();
             Guid other = TestDatabase.CreateTenant();
 
-            TestDatabase.SetRequest("buid=" + TestDatabase.Buid(tenant));
+            InProcess.Request("/?buid=" + TestDatabase.Buid(tenant));
             Assert.Equal(tenant, BusinessUnitLogic.RequestedBusinessUnit());
 
-            TestDatabase.SetRequest().Request.Cookies.Add(new HttpCookie("IxBUIdentifier", TestDatabase.Buid(other).ToString()));
+            InProcess.Request("/", "IxBUIdentifier=" + TestDatabase.Buid(other));
             Assert.Equal(other, BusinessUnitLogic.RequestedBusinessUnit());
             Assert.Equal(other, BusinessUnitLogic.DetermineBusinessUnit());
         }
@@ -68,7 +67,7 @@ namespace Security.Tests
         public void WithoutARequestedTenantTheDefaultOneOfSeveral()
         {
             TestDatabase.CreateTenant();
-            TestDatabase.SetRequest("buid=999999");
+            InProcess.Request("/?buid=999999");
 
             Assert.Equal(Guid.Empty, BusinessUnitLogic.RequestedBusinessUnit());
             Assert.Equal(new Guid("9f3c2a4e-5b1d-4c7e-8a60-1d2b3c4d5e6f"), BusinessUnitLogic.DetermineBusinessUnit());

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Web;
 using CommonServiceLocator;
 using Intelledox;
 using Intelledox.Controller;
@@ -83,15 +81,6 @@ namespace Security.Tests
         public static void Change(Intelledox.Model.User user, string column, object value)
         {
             Db.Execute("update app_user set " + column + " = @p1 where user_guid = @p0", user.UserGuid, value);
-        }
-
-        /// <summary>
-        /// Makes a request to http://localhost/ with that query the current one.
-        /// </summary>
-        public static HttpContext SetRequest(string query = "")
-        {
-            HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/", query), new HttpResponse(new StringWriter()));
-            return HttpContext.Current;
         }
     }
 }

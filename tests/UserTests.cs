@@ -58,7 +58,7 @@ namespace Security.Tests
         {
             Guid tenant = TestDatabase.CreateTenant();
             var user = TestDatabase.CreateUser(tenant, "Right1");
-            TestDatabase.SetRequest("buid=" + TestDatabase.Buid(tenant));
+            InProcess.Request("/?buid=" + TestDatabase.Buid(tenant));
             var forms = ExtensionService.ActiveFormsIdentityExtension();
 
             Assert.Equal(user.UserGuid, await forms.ValidateAndGetUserAsync(" " + user.Username.ToUpperInvariant() + " ", "Right1"));
@@ -72,7 +72,7 @@ namespace Security.Tests
             TestDatabase.Change(user, "is_temporary_user", true);
             Assert.Equal(Guid.Empty, await forms.ValidateAndGetUserAsync(user.Username, "Right1"));
 
-            TestDatabase.SetRequest("buid=" + TestDatabase.Buid(TestDatabase.CreateTenant()));
+            InProcess.Request("/?buid=" + TestDatabase.Buid(TestDatabase.CreateTenant()));
             TestDatabase.Change(user, "is_temporary_user", false);
             Assert.Equal(Guid.Empty, await forms.ValidateAndGetUserAsync(user.Username, "Right1"));
         }
