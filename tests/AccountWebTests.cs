@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Intelledox;
@@ -82,15 +83,18 @@ namespace Security.Tests
         [Fact]
         public void ProfileIsReadAndSaved()
         {
-            int field = 0;
-            var browser = SignedIn(out User user, tenant => field = (int)Db.Scalar(
-                "insert into custom_field (business_unit_guid, title) values (@p0, 'Nickname') returning custom_field_id", tenant));
-            Assert.Contains(user.Username + "@localhost", browser.Get("/Account/Index").Text);
+            var browser = SignedIn(out User user, tenant => Db.Execute("insert into custom_field (business_unit_guid, title, validation_type) "
+                + "values (@p0, 'Nickname', 0), (@p0, 'Photo', 3)", tenant));
+            string form = browser.Get("/Account/Index").Text;
+            Assert.Contains(user.Username + "@localhost", form);
 
-            var page = browser.Post("/Account/Index", "/Account/Index", "resettingPassword", "false", "FirstName", "Olga",
-                "selectedTheme", "Default", "culture", "en-AU", "language", "en", "timezone", "Australia/Sydney",
-                "CustomFields[0].CustomFieldId", field.ToString(), "CustomFields[0].AddressCustomFieldId", (-field).ToString(),
-                "CustomFields[0].Value", "Ollie");
+            // The custom fields as the page names them, the image field last, with a text and a file.
+            string text = Regex.Match(form, "name=\"(CustomFields[^\"]+)\" type=\"text\"").Groups[1].Value;
+            var fields = Regex.Matches(form, "name=\"(CustomFields[^\"]+)\"(?: type=\"\\w+\")? value=\"([^\"]*)\"").Cast<Match>()
+                .SelectMany(m => new[] { m.Groups[1].Value, m.Groups[1].Value == text ? "Ollie" : m.Groups[2].Value });
+            var page = browser.Upload("/Account/Index", "/Account/Index", Regex.Match(form, "type=\"file\" name=\"([^\"]+)\"").Groups[1].Value,
+                "me.png", new byte[] { 137, 80, 78, 71 }, fields.Concat(new[] { "resettingPassword", "false", "FirstName", "Olga",
+                "selectedTheme", "Default", "culture", "en-AU", "language", "en", "timezone", "Australia/Sydney" }).ToArray());
 
             Assert.Equal("/Account?buid=1", page.Location);
             user = UserController.GetUser(user.UserGuid);
@@ -98,6 +102,7 @@ namespace Security.Tests
             var profile = AddressController.GetUserAddress(user.UserId);
             Assert.Equal("Olga", profile.FirstName);
             Assert.Equal("Ollie", profile.CustomFields[0].Value);
+            Assert.Equal(new byte[] { 137, 80, 78, 71 }, (byte[])Db.Scalar("select data from binary_data where id = @p0", profile.CustomFields[1].Value));
             Assert.Equal("Default", browser.Cookies.GetCookies(new Uri(WebFixture.Address))["MyTheme"].Value);
         }
 

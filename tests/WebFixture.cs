@@ -139,6 +139,25 @@ namespace Security.Tests
         /// </summary>
         public Page Post(string url, string formUrl, params string[] fields)
         {
+            return Read(m_Client.PostAsync(new Uri(new Uri(WebFixture.Address), url), new FormUrlEncodedContent(Fields(formUrl, fields))).Result);
+        }
+
+        /// <summary>
+        /// Posts the fields and one file as multipart/form-data, as a form with a file input does.
+        /// </summary>
+        public Page Upload(string url, string formUrl, string fileField, string fileName, byte[] file, params string[] fields)
+        {
+            var content = new MultipartFormDataContent();
+            foreach (var field in Fields(formUrl, fields))
+            {
+                content.Add(new StringContent(field.Value), "\"" + field.Key + "\"");
+            }
+            content.Add(new ByteArrayContent(file), "\"" + fileField + "\"", "\"" + fileName + "\"");
+            return Read(m_Client.PostAsync(new Uri(new Uri(WebFixture.Address), url), content).Result);
+        }
+
+        private List<KeyValuePair<string, string>> Fields(string formUrl, string[] fields)
+        {
             var values = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < fields.Length; i += 2)
             {
@@ -149,7 +168,7 @@ namespace Security.Tests
                 values.Add(new KeyValuePair<string, string>("__RequestVerificationToken",
                     Regex.Match(Get(formUrl).Text, "__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)").Groups[1].Value));
             }
-            return Read(m_Client.PostAsync(new Uri(new Uri(WebFixture.Address), url), new FormUrlEncodedContent(values)).Result);
+            return values;
         }
 
         /// <summary>
