@@ -76,6 +76,7 @@ namespace Security.Tests
             var browser = SignedIn(out User user);
 
             Assert.Equal(user.Username + "@localhost", AddressController.GetUserAddress(user.UserId).EmailAddress);
+            Assert.Contains("Welcome, " + user.Username, browser.Get("/").Text);
             Assert.Contains("Your profile", browser.Get("/Account/Index").Text);
             Assert.Equal("Olive Ives", AddressController.GetUserAddress(user.UserId).FullName);
         }
@@ -192,6 +193,7 @@ namespace Security.Tests
             Assert.Null(new UserSessionController().RetrieveAsync(session).Result);
             Assert.Equal("/Account/Login?returnUrl=%2fAccount%2fIndex", browser.Get("/Account/Index").Location);
             Assert.Equal("/?dup=1", browser.Get("/Account/LogOff?dup=1").Location);
+            Assert.Contains("signed in somewhere else", browser.Get(browser.Get("/?dup=1").Location).Text);
             Assert.Equal("/Account/TempLogin?l=1", browser.Get("/Account/LogOff?temp=1").Location);
             Assert.Equal("/wizard/1?l=0", browser.Get("/Account/LogOff?returnurl=%2fwizard%2f1%3fLogout%3d1").Location);
         }
@@ -246,6 +248,7 @@ namespace Security.Tests
             browser.SignInWithOpenIdConnect("sub", user.Username);
 
             Assert.Equal("/Home", browser.Get("/Account/Index").Location);
+            Assert.Equal(HttpStatusCode.OK, browser.Get("/Home").Status);
         }
 
         [Fact]
