@@ -156,6 +156,13 @@ namespace Security.Tests
             Assert.Equal("http://localhost:8080/wizard/" + form + "?buid=" + buid + "&AnswerFileId=" + answerFile, Step(result));
             Assert.Equal(answerFile.ToString(), InProcess.SignedIn(context).FindFirst("CurrentAnswerFileID").Value);
             Assert.Equal(buid, context.Response.Cookies["IxBUIdentifier"].Value);
+
+            // A return link naming another user's answer file signs in without it.
+            context = InProcess.Request("/Account/TempLogin");
+            int othersFile = (int)Db.Scalar("insert into answer_file (answer_file_guid, user_guid, project_group_guid) values (@p0, @p1, @p2) returning answer_file_id",
+                Guid.NewGuid(), TestDatabase.CreateUser(tenant).UserGuid, form);
+            await TempLogin(user.Username, null, "/wizard/x?AnswerFileId=" + othersFile, context);
+            Assert.Null(InProcess.SignedIn(context).FindFirst("CurrentAnswerFileID"));
         }
 
         [Fact]

@@ -93,8 +93,9 @@ namespace Security.Tests
             string text = Regex.Match(form, "name=\"(CustomFields[^\"]+)\" type=\"text\"").Groups[1].Value;
             var fields = Regex.Matches(form, "name=\"(CustomFields[^\"]+)\"(?: type=\"\\w+\")? value=\"([^\"]*)\"").Cast<Match>()
                 .SelectMany(m => new[] { m.Groups[1].Value, m.Groups[1].Value == text ? "Ollie" : m.Groups[2].Value });
+            int other = (int)Db.Scalar("insert into address_book (first_name) values ('Other') returning address_id");
             var page = browser.Upload("/Account/Index", "/Account/Index", Regex.Match(form, "type=\"file\" name=\"([^\"]+)\"").Groups[1].Value,
-                "me.png", new byte[] { 137, 80, 78, 71 }, fields.Concat(new[] { "resettingPassword", "false", "FirstName", "Olga",
+                "me.png", new byte[] { 137, 80, 78, 71 }, fields.Concat(new[] { "resettingPassword", "false", "FirstName", "Olga", "AddressId", other.ToString(),
                 "selectedTheme", "Default", "culture", "en-AU", "language", "en", "timezone", "Australia/Sydney" }).ToArray());
 
             Assert.Equal("/Account?buid=1", page.Location);
@@ -102,6 +103,7 @@ namespace Security.Tests
             Assert.Equal("en-AU|en|Australia/Sydney|Default", user.Culture + "|" + user.Language + "|" + user.Timezone + "|" + user.SelectedTheme);
             var profile = AddressController.GetUserAddress(user.UserId);
             Assert.Equal("Olga", profile.FirstName);
+            Assert.Equal("Other", Db.Scalar("select first_name from address_book where address_id = @p0", other));
             Assert.Equal("Ollie", profile.CustomFields[0].Value);
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, (byte[])Db.Scalar("select data from binary_data where id = @p0", profile.CustomFields[1].Value));
             Assert.Equal("Default", browser.Cookies.GetCookies(new Uri(WebFixture.Address))["MyTheme"].Value);
@@ -137,6 +139,14 @@ namespace Security.Tests
                 "code", WebFixture.Totp(secret), "rememberBrowser", "true").Location);
             Assert.Equal(HttpStatusCode.OK, browser.Get("/Account/Index").Status);
             Assert.Equal("/", browser.SignInWithOpenIdConnect("sub", user.Username).Location);
+
+            // Wrong codes lock the account as failed logins do: then the right code is refused too.
+            TestDatabase.SetOption(tenant, "InvalidPasswordAttempts", "1");
+            browser = new Browser(tenant);
+            browser.SignInWithOpenIdConnect("sub", user.Username);
+            browser.Post("/Account/SendCode", "/Account/SendCode", "code", "1");
+            browser.Post("/Account/SendCode", "/Account/SendCode", "code", "1");
+            Assert.Contains("The verification code is not valid.", browser.Post("/Account/SendCode", "/Account/SendCode", "code", WebFixture.Totp(secret)).Text);
         }
 
         [Fact]
@@ -164,6 +174,9 @@ namespace Security.Tests
             var browser = new Browser(tenant);
 
             Assert.Equal("/Account/ChangePassword?returnUrl=", browser.SignInWithOpenIdConnect("sub", user.Username).Location);
+            Assert.Contains("The passwords do not match.", browser.Post("/Account/ChangePassword", null,
+                "changePassword1", "LongEnough1", "changePassword2", "LongEnough2").Text);
+            Assert.True(UserController.GetUser(user.UserGuid).ChangePassword);
             Assert.Contains("at least 8 characters", browser.Post("/Account/ChangePassword", null,
                 "changePassword1", "Short1", "changePassword2", "Short1").Text);
             Assert.Equal("/Home", browser.Post("/Account/ChangePassword", null,

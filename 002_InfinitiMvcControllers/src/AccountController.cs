@@ -157,7 +157,7 @@ namespace Infiniti.MvcControllers
                     int invalidAttempts = GlobalOptionsController.GetInvalidPasswordAttempts(userInfo.BusinessUnitGuid, false);
 
                     if (invalidAttempts > 0
-                        && userInfo.LockedUntilUtc < DateTime.UtcNow
+                        && (!userInfo.LockedUntilUtc.HasValue || userInfo.LockedUntilUtc < DateTime.UtcNow)
                         && userInfo.InvalidLogonAttempts >= invalidAttempts)
                     {
                         UserController.SetLockedOutUtc(
@@ -242,9 +242,13 @@ namespace Infiniti.MvcControllers
 
                 if ((nvc["AnswerFileId"] != null) && (nvc["AnswerFileId"] != ""))
                 {
-                    AnswerFile answer = AnswerFileController.GetAnswerFileNoXml(int.Parse(nvc["AnswerFileId"]));
-                    userByQueryString = UserController.GetUser(answer.UserGuid);
-                    userByQueryString.CurrentAnswerFileId = answer.AnswerFileId;
+                    int.TryParse(nvc["AnswerFileId"], out int answerFileId);
+                    AnswerFile answer = AnswerFileController.GetAnswerFileNoXml(answerFileId);
+                    if (answer != null)
+                    {
+                        userByQueryString = UserController.GetUser(answer.UserGuid);
+                        userByQueryString.CurrentAnswerFileId = answer.AnswerFileId;
+                    }
                 }
                 else if ((nvc["AnswerFileGuid"] != null) && (nvc["AnswerFileGuid"] != ""))
                 {
@@ -344,7 +348,7 @@ namespace Infiniti.MvcControllers
 
                         Response.Cookies.Add(idCookie);
 
-                        if (userByQueryString != null)
+                        if (userByQueryString != null && userByQueryString.UserGuid == userInfo.UserGuid)
                         {
                             userInfo.CurrentAnswerFileId = userByQueryString.CurrentAnswerFileId;
                         }
@@ -362,7 +366,7 @@ namespace Infiniti.MvcControllers
                         int invalidAttempts = GlobalOptionsController.GetInvalidPasswordAttempts(userByQueryString.BusinessUnitGuid, false);
 
                         if (invalidAttempts > 0
-                            && userByQueryString.LockedUntilUtc < DateTime.UtcNow
+                            && (!userByQueryString.LockedUntilUtc.HasValue || userByQueryString.LockedUntilUtc < DateTime.UtcNow)
                             && userByQueryString.InvalidLogonAttempts >= invalidAttempts)
                         {
                             UserController.SetLockedOutUtc(
@@ -443,6 +447,12 @@ namespace Infiniti.MvcControllers
             if (HasMissingTempId())
             {
                 return new HttpUnauthorizedResult();
+            }
+
+            if (changePassword1 != changePassword2)
+            {
+                ViewBag.Message = Strings.PasswordNoMatch;
+                return View();
             }
 
             Intelledox.DataObjects.User endUser = new Intelledox.DataObjects.User();
@@ -656,7 +666,7 @@ namespace Infiniti.MvcControllers
                         {
                             userInfo = user;
                             systemName = GlobalOptionsController.GetSystemName(userInfo.BusinessUnitGuid, false);
-                            resetPwdURL = resetPwdURL + GetResetPwdURL(colUsers.Count, userInfo, systemName, rawURL) + "<br><br>";
+                            resetPwdURL = resetPwdURL + GetResetPwdURL(colUsers.Count(u => !u.IsTemporaryUser), userInfo, systemName, rawURL) + "<br><br>";
                             validUserCount++;
                         }
                     }
@@ -860,8 +870,9 @@ namespace Infiniti.MvcControllers
             Intelledox.Model.User userInfo = UserController.GetUser(GetTempLoginUser());
             string secret = Security.AppDecrypt(Convert.FromBase64String(userInfo.TwoFactorSecret));
             int validCode = CalculateOneTimeCode(secret);
+            bool isLocked = userInfo.LockedUntilUtc.HasValue && userInfo.LockedUntilUtc > DateTime.UtcNow;
 
-            if (int.TryParse(code, out var intCode) && validCode == intCode)
+            if (!isLocked && int.TryParse(code, out var intCode) && validCode == intCode)
             {
                 var businessUnit = BusinessUnitController.GetBusinessUnit(
                     userInfo.BusinessUnitGuid);
@@ -888,6 +899,14 @@ namespace Infiniti.MvcControllers
             }
             else
             {
+                // A wrong code counts as a failed login, so guessing codes locks the account as Login does
+                UserController.InvalidLogonAttempt(userInfo.UserGuid);
+                int invalidAttempts = GlobalOptionsController.GetInvalidPasswordAttempts(userInfo.BusinessUnitGuid, false);
+                if (invalidAttempts > 0 && !isLocked && userInfo.InvalidLogonAttempts >= invalidAttempts)
+                {
+                    UserController.SetLockedOutUtc(userInfo.UserGuid, DateTime.UtcNow.AddMinutes(5));
+                }
+
                 ViewBag.Message = Strings.Failed2FA;
                 return View();
             }
@@ -1010,7 +1029,7 @@ namespace Infiniti.MvcControllers
             var messageR = PasswordValidationError.None;
 
             bool blnExceedsLicenseLimit = false;
-            TryUpdateModel(profileModel);
+            TryUpdateModel(profileModel, null, null, new[] { "AddressId" });
 
             user.Load(intUserId, Intelledox.DataObjects.DataMemberBase.IDTypeEnum.ID);
 

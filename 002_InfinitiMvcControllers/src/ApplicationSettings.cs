@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Infiniti.MvcControllers.Resources;
 using System.IO;
@@ -32,22 +33,22 @@ namespace Infiniti.MvcControllers
         /// Each cache below is keyed by the business unit text followed by the theme name, so every
         /// tenant and theme pair is parsed only once.
         /// </summary>
-        private static Dictionary<string, string> m_ThemeCss;
-        private static Dictionary<string, string> m_ThemePageTitle;
-        private static Dictionary<string, string> m_ThemeWizardHeaderLogo;
-        private static Dictionary<string, string> m_ThemeWizardFooter;
-        private static Dictionary<string, string> m_ThemeWizardHeader;
-        private static Dictionary<string, string> m_ThemeLoginBefore;
-        private static Dictionary<string, string> m_ThemeLoginAfter;
-        private static Dictionary<string, string> m_ThemeHeaderLogoSkin;
-        private static Dictionary<string, string> m_ThemeHomePageBottomLeft;
-        private static Dictionary<string, string> m_ThemePortalDefaultBody;
-        private static Dictionary<string, string> m_ThemeActionFailed;
-        private static Dictionary<string, string> m_ThemeFinishBefore;
-        private static Dictionary<string, string> m_ThemeExpiredContent;
-        private static Dictionary<string, string> m_ThemeErrorsOccurred;
-        private static Dictionary<string, string> m_ThemeWorkflowStep;
-        private static Dictionary<string, string> m_ThemeFinishAfter;
+        private static ConcurrentDictionary<string, string> m_ThemeCss;
+        private static ConcurrentDictionary<string, string> m_ThemePageTitle;
+        private static ConcurrentDictionary<string, string> m_ThemeWizardHeaderLogo;
+        private static ConcurrentDictionary<string, string> m_ThemeWizardFooter;
+        private static ConcurrentDictionary<string, string> m_ThemeWizardHeader;
+        private static ConcurrentDictionary<string, string> m_ThemeLoginBefore;
+        private static ConcurrentDictionary<string, string> m_ThemeLoginAfter;
+        private static ConcurrentDictionary<string, string> m_ThemeHeaderLogoSkin;
+        private static ConcurrentDictionary<string, string> m_ThemeHomePageBottomLeft;
+        private static ConcurrentDictionary<string, string> m_ThemePortalDefaultBody;
+        private static ConcurrentDictionary<string, string> m_ThemeActionFailed;
+        private static ConcurrentDictionary<string, string> m_ThemeFinishBefore;
+        private static ConcurrentDictionary<string, string> m_ThemeExpiredContent;
+        private static ConcurrentDictionary<string, string> m_ThemeErrorsOccurred;
+        private static ConcurrentDictionary<string, string> m_ThemeWorkflowStep;
+        private static ConcurrentDictionary<string, string> m_ThemeFinishAfter;
 
         private ApplicationSettings()
         {
@@ -69,22 +70,22 @@ namespace Infiniti.MvcControllers
         public static void ClearCachedThemes()
         {
             m_ThemeDefaultName = null;
-            m_ThemeCss = new Dictionary<string, string>();
-            m_ThemePageTitle = new Dictionary<string, string>();
-            m_ThemeWizardHeaderLogo = new Dictionary<string, string>();
-            m_ThemeWizardFooter = new Dictionary<string, string>();
-            m_ThemeWizardHeader = new Dictionary<string, string>();
-            m_ThemeLoginBefore = new Dictionary<string, string>();
-            m_ThemeLoginAfter = new Dictionary<string, string>();
-            m_ThemeHeaderLogoSkin = new Dictionary<string, string>();
-            m_ThemeHomePageBottomLeft = new Dictionary<string, string>();
-            m_ThemePortalDefaultBody = new Dictionary<string, string>();
-            m_ThemeActionFailed = new Dictionary<string, string>();
-            m_ThemeFinishBefore = new Dictionary<string, string>();
-            m_ThemeExpiredContent = new Dictionary<string, string>();
-            m_ThemeErrorsOccurred = new Dictionary<string, string>();
-            m_ThemeWorkflowStep = new Dictionary<string, string>();
-            m_ThemeFinishAfter = new Dictionary<string, string>();
+            m_ThemeCss = new ConcurrentDictionary<string, string>();
+            m_ThemePageTitle = new ConcurrentDictionary<string, string>();
+            m_ThemeWizardHeaderLogo = new ConcurrentDictionary<string, string>();
+            m_ThemeWizardFooter = new ConcurrentDictionary<string, string>();
+            m_ThemeWizardHeader = new ConcurrentDictionary<string, string>();
+            m_ThemeLoginBefore = new ConcurrentDictionary<string, string>();
+            m_ThemeLoginAfter = new ConcurrentDictionary<string, string>();
+            m_ThemeHeaderLogoSkin = new ConcurrentDictionary<string, string>();
+            m_ThemeHomePageBottomLeft = new ConcurrentDictionary<string, string>();
+            m_ThemePortalDefaultBody = new ConcurrentDictionary<string, string>();
+            m_ThemeActionFailed = new ConcurrentDictionary<string, string>();
+            m_ThemeFinishBefore = new ConcurrentDictionary<string, string>();
+            m_ThemeExpiredContent = new ConcurrentDictionary<string, string>();
+            m_ThemeErrorsOccurred = new ConcurrentDictionary<string, string>();
+            m_ThemeWorkflowStep = new ConcurrentDictionary<string, string>();
+            m_ThemeFinishAfter = new ConcurrentDictionary<string, string>();
         }
 
         #region Connection
@@ -308,7 +309,7 @@ namespace Infiniti.MvcControllers
             var key = businessUnit + _themeName;
 
             // The first check skips the lock on a cache hit. The second check, inside the lock,
-            // stops two threads from adding the same key, which Add would throw on.
+            // stops two threads from building the same entry.
             if (!m_ThemeCss.ContainsKey(key))
             {
                 lock (m_ThemeCss)
@@ -325,7 +326,7 @@ namespace Infiniti.MvcControllers
                             output += "<link href=\"" + webPath + "App_Themes/" + _themeName + "/" + Path.GetFileName(file) + "\" type=\"text/css\" rel=\"stylesheet\" />";
                         }
                         
-                        m_ThemeCss.Add(key, output);
+                        m_ThemeCss.TryAdd(key, output);
                     }
                 }
             } 
@@ -361,7 +362,7 @@ namespace Infiniti.MvcControllers
                     Skin tenantSkin = SkinController.GetTenantSkin(Guid.Parse(businessUnit), false, false);
                     if (tenantSkin != null && tenantSkin.HasTitle)
                     {
-                        m_ThemePageTitle.Add(string.Format("{0}Skin", businessUnit), tenantSkin.SiteTitle);
+                        m_ThemePageTitle.TryAdd(string.Format("{0}Skin", businessUnit), tenantSkin.SiteTitle);
                         return m_ThemePageTitle[string.Format("{0}Skin", businessUnit)];
                     }
                     
@@ -396,7 +397,7 @@ namespace Infiniti.MvcControllers
                                 }   
                             }
                         }
-                        m_ThemePageTitle.Add(key, output);
+                        m_ThemePageTitle.TryAdd(key, output);
                     }
                 }
                 
@@ -451,7 +452,7 @@ namespace Infiniti.MvcControllers
         /// no theme or no matching section. Results are cached per tenant and theme in the given
         /// dictionary.
         /// </summary>
-        private static string GetThemeProperty(Dictionary<string, string> dictionary, string key)
+        private static string GetThemeProperty(ConcurrentDictionary<string, string> dictionary, string key)
         {
             var businessUnit = UserSettings.BusinessUnit.ToString();
             var themeName = GetThemeName();
@@ -487,7 +488,7 @@ namespace Infiniti.MvcControllers
                                 }
                             }
                         }
-                        dictionary.Add(cacheKey, output);
+                        dictionary.TryAdd(cacheKey, output);
                     }
                 }
             }

@@ -185,8 +185,15 @@ namespace Infiniti.MvcControllers
                 id = TimeZoneInfo.Local.Id;
             }
 
-            // An unknown id in the cookie makes this throw rather than fall back to another zone.
-            return TimeZoneInfo.FindSystemTimeZoneById(id);
+            // An unknown id in the cookie falls back to the server's local zone too.
+            try
+            {
+                return TimeZoneInfo.FindSystemTimeZoneById(id);
+            }
+            catch (TimeZoneNotFoundException)
+            {
+                return TimeZoneInfo.Local;
+            }
         }
 
         public static bool HasAccess(Permissions area)

@@ -18,7 +18,8 @@ namespace Infiniti.MvcControllers.Middleware
 {
     /// <summary>
     /// Runs each login extension in turn before the rest of the pipeline; the first extension that
-    /// returns a decisive action ends the request, otherwise the pipeline continues.
+    /// returns a decisive action decides the request (ProceedNoAuth runs the rest of the pipeline
+    /// with no login on a 401), otherwise the pipeline continues.
     /// </summary>
     public class CustomAuthMiddleware : OwinMiddleware
     {
@@ -36,6 +37,7 @@ namespace Infiniti.MvcControllers.Middleware
                 var result = await loginExtension.ProcessRequestAsync();
                 if (result.RequestAction == RequestAction.ProceedNoAuth)
                 {
+                    await this.Next.Invoke(context);
                     return;
                 }
                 else if (result.RequestAction == RequestAction.Redirect)

@@ -51,7 +51,7 @@ namespace Intelledox.Controller
 
         /// <summary>
         /// Inserts the entry when its AddressId is 0 (and sets it), else updates it; custom field
-        /// values not stored yet are inserted, the others updated.
+        /// values not stored yet are inserted, the others updated where they belong to this entry.
         /// </summary>
         public static void Update(AddressBookItem item)
         {
@@ -75,7 +75,7 @@ namespace Intelledox.Controller
                 }
                 else
                 {
-                    Db.Execute("update address_custom_field set value = @p1 where address_custom_field_id = @p0", field.AddressCustomFieldId, field.Value);
+                    Db.Execute("update address_custom_field set value = @p1 where address_custom_field_id = @p0 and address_id = @p2", field.AddressCustomFieldId, field.Value, item.AddressId);
                 }
             }
         }
