@@ -107,6 +107,14 @@ namespace Security.Tests
             Assert.Equal("Ollie", profile.CustomFields[0].Value);
             Assert.Equal(new byte[] { 137, 80, 78, 71 }, (byte[])Db.Scalar("select data from binary_data where id = @p0", profile.CustomFields[1].Value));
             Assert.Equal("Default", browser.Cookies.GetCookies(new Uri(WebFixture.Address))["MyTheme"].Value);
+
+            // A value of another entry that the post names stays as it is.
+            int theirs = (int)Db.Scalar("insert into address_custom_field (address_id, custom_field_id, value) values (@p0, @p1, 'Theirs') returning address_custom_field_id",
+                other, profile.CustomFields[0].CustomFieldId);
+            string index = Regex.Match(text, "\\d+").Value;
+            browser.Post("/Account/Index", "/Account/Index", "resettingPassword", "false", "CustomFields.Index", index,
+                "CustomFields[" + index + "].AddressCustomFieldId", theirs.ToString(), text, "Mine");
+            Assert.Equal("Theirs", Db.Scalar("select value from address_custom_field where address_custom_field_id = @p0", theirs));
         }
 
         [Fact]
