@@ -242,8 +242,7 @@ namespace Infiniti.MvcControllers
 
                 if ((nvc["AnswerFileId"] != null) && (nvc["AnswerFileId"] != ""))
                 {
-                    int.TryParse(nvc["AnswerFileId"], out int answerFileId);
-                    AnswerFile answer = AnswerFileController.GetAnswerFileNoXml(answerFileId);
+                    AnswerFile answer = int.TryParse(nvc["AnswerFileId"], out int answerFileId) ? AnswerFileController.GetAnswerFileNoXml(answerFileId) : null;
                     if (answer != null)
                     {
                         userByQueryString = UserController.GetUser(answer.UserGuid);
@@ -659,6 +658,7 @@ namespace Infiniti.MvcControllers
                     int validUserCount = 0;
                     Intelledox.Model.User userInfo = null;
                     string rawURL = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:ProduceURL"];
+                    int linkedUserCount = colUsers.Count(u => !u.IsTemporaryUser);
 
                     foreach (Intelledox.Model.User user in colUsers)
                     {
@@ -666,7 +666,7 @@ namespace Infiniti.MvcControllers
                         {
                             userInfo = user;
                             systemName = GlobalOptionsController.GetSystemName(userInfo.BusinessUnitGuid, false);
-                            resetPwdURL = resetPwdURL + GetResetPwdURL(colUsers.Count(u => !u.IsTemporaryUser), userInfo, systemName, rawURL) + "<br><br>";
+                            resetPwdURL = resetPwdURL + GetResetPwdURL(linkedUserCount, userInfo, systemName, rawURL) + "<br><br>";
                             validUserCount++;
                         }
                     }
