@@ -135,22 +135,22 @@ namespace Infiniti.Encryption
         /// <summary>
         /// Returns the corresponding plaintext of the ciphertext using the password
         /// </summary>
-        /// <param name="plainText">The Ciphertext</param>
+        /// <param name="cipherText">The Ciphertext</param>
         /// <returns>The Plaintext</returns>
-        public static string AppDecrypt(byte[] plainText)
+        public static string AppDecrypt(byte[] cipherText)
         {
-            return Security.Decrypt(plainText, m_Password, true);
+            return Security.Decrypt(cipherText, m_Password, true);
         }
 
         /// <summary>
         /// Returns the corresponding plaintext of the ciphertext using the password
         /// </summary>
-        /// <param name="plainText">The Ciphertext</param>
+        /// <param name="cipherText">The Ciphertext</param>
         /// <param name="aes256">Whether to use AES256, or AES128 algorithm for decryption</param>
         /// <returns>The Plaintext</returns>
-        public static string AppDecrypt(byte[] plainText, bool aes256)
+        public static string AppDecrypt(byte[] cipherText, bool aes256)
         {
-            return Security.Decrypt(plainText, m_Password, aes256);
+            return Security.Decrypt(cipherText, m_Password, aes256);
         }
 
         /// <summary>
@@ -197,11 +197,11 @@ namespace Infiniti.Encryption
                 cypher.Key = key;
                 cypher.IV = m_IV;
 
-                using (var enc = cypher.CreateDecryptor(cypher.Key, cypher.IV))
+                using (var dec = cypher.CreateDecryptor(cypher.Key, cypher.IV))
                 {
                     using (var ms = new MemoryStream(cipherText))
                     {
-                        using (var cs = new CryptoStream(ms, enc, CryptoStreamMode.Read))
+                        using (var cs = new CryptoStream(ms, dec, CryptoStreamMode.Read))
                         {
                             using (var sr = new StreamReader(cs))
                             {
@@ -234,8 +234,8 @@ namespace Infiniti.Encryption
                 cypher.Key = key;
                 cypher.IV = m_IV;
 
-                var enc = cypher.CreateDecryptor(cypher.Key, cypher.IV);
-                return new CryptoStream(cipherStream, enc, CryptoStreamMode.Read);
+                var dec = cypher.CreateDecryptor(cypher.Key, cypher.IV);
+                return new CryptoStream(cipherStream, dec, CryptoStreamMode.Read);
             }
         }
 
