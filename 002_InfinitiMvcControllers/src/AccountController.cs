@@ -67,7 +67,7 @@ namespace Infiniti.MvcControllers
             // Check for reset password confirmation message
             if (Request.QueryString["src"] == "rpsuccess")
             {
-                ViewBag.ConfirmationMessage = string.Format(Strings.ResetPasswordConfirmMsg);
+                ViewBag.ConfirmationMessage = Strings.ResetPasswordConfirmMsg;
             }
 
             return View(new LoginViewModel());
@@ -522,7 +522,7 @@ namespace Infiniti.MvcControllers
 
             SessionProperties.ClearState();
 
-                return new HttpUnauthorizedResult();
+            return new HttpUnauthorizedResult();
         }
 
         [AllowAnonymous]
@@ -1026,7 +1026,7 @@ namespace Infiniti.MvcControllers
             Intelledox.DataObjects.User user = new Intelledox.DataObjects.User();
             Intelledox.Model.User userModel = UserController.GetUser(UserSettings.UserGuid);
             Intelledox.Model.AddressBookItem profileModel = AddressController.GetUserAddress(UserSettings.UserId);
-            var messageR = PasswordValidationError.None;
+            var message = PasswordValidationError.None;
 
             bool blnExceedsLicenseLimit = false;
             TryUpdateModel(profileModel, null, null, new[] { "AddressId" });
@@ -1049,10 +1049,10 @@ namespace Infiniti.MvcControllers
 
                 user.Password = password1;
 
-                if (!user.ValidatePasswordAgainstSecuritySettings(password1, user.Password, ref messageR))
+                if (!user.ValidatePasswordAgainstSecuritySettings(password1, user.Password, ref message))
                 {
                     string errorString = string.Empty;
-                    switch (messageR)
+                    switch (message)
                     {
                         case PasswordValidationError.HistoryCompliance:
                             errorString = string.Format(Strings.PasswordValidation_History, GlobalOptionsController.GetPasswordHistoryCount(UserSettings.BusinessUnit, false));
@@ -1077,7 +1077,7 @@ namespace Infiniti.MvcControllers
                 i += 1;
                 customField.AddressId = profileModel.AddressId;
 
-                if (customField.ValidationType == 3)
+                if (customField.ValidationType == (int)ValidationType.Image)
                 {
                     var file = Request.Files["CustomFields[" + i + "].BinaryValue"];
                     if (file != null && file.ContentLength > 0)
@@ -1272,12 +1272,12 @@ namespace Infiniti.MvcControllers
                             if (!string.IsNullOrEmpty(customFieldValue.Value))
                             {
                                 DateTime tmpDate;
-                                if (DateTime.TryParse((customFieldValue.Value), CultureInfo.InvariantCulture,
+                                if (DateTime.TryParse(customFieldValue.Value, CultureInfo.InvariantCulture,
                                     DateTimeStyles.None, out tmpDate))
                                 {
                                     contactField.Value = tmpDate.ToShortDateString();
                                 }
-                                else if (DateTime.TryParse((customFieldValue.Value), CultureInfo.CurrentCulture,
+                                else if (DateTime.TryParse(customFieldValue.Value, CultureInfo.CurrentCulture,
                                     DateTimeStyles.None, out tmpDate))
                                 {
                                     contactField.Value = tmpDate.ToShortDateString();
@@ -1303,7 +1303,7 @@ namespace Infiniti.MvcControllers
             {
                 i += 1;
                 customField.AddressId = address.AddressId;
-                if (customField.ValidationType == 1)
+                if (customField.ValidationType == (int)ValidationType.Date)
                 {
                     DateTime tmpDate = DateHelper.ToDate(customField.Value);
                     if (tmpDate == DateTime.MinValue)
@@ -1315,7 +1315,7 @@ namespace Infiniti.MvcControllers
                         customField.Value = tmpDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     }
                 }
-                else if (customField.ValidationType == 3)
+                else if (customField.ValidationType == (int)ValidationType.Image)
                 {
                     var file = Request.Files["CustomFields[" + i + "].BinaryValue"];
                     if (file != null && file.ContentLength > 0)
@@ -1431,7 +1431,7 @@ namespace Infiniti.MvcControllers
         {
             const string chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789abcdefghijklmnopqrstuvwxyz";
 
-            // Caculate how many bytes we can use 'safely'.
+            // Calculate how many bytes we can use 'safely'.
             // Safe = rounding up won't add any bias to the selection
             int maxrand = chars.Length * (255 / chars.Length);
 
@@ -1469,15 +1469,15 @@ namespace Infiniti.MvcControllers
             byte[] key = Base32Encoding.ToBytes(secret);
 
             // Make key using OTP method
-            byte[] dataBytes = BitConverter.GetBytes(Convert.ToInt64(GetUnixTimestamp() / 30)).Reverse().ToArray();
+            byte[] dataBytes = BitConverter.GetBytes(GetUnixTimestamp() / 30).Reverse().ToArray();
 
-            HMACSHA1 myhmacsha1 = new HMACSHA1(key);
-            byte[] hmken = myhmacsha1.ComputeHash(dataBytes);
-            int offset = hmken[hmken.Length - 1] & 0xf;
-            int value = ((hmken[offset] & 0x7f) << 24
-                            | (hmken[offset + 1] & 0xff) << 16
-                            | (hmken[offset + 2] & 0xff) << 8
-                            | (hmken[offset + 3] & 0xff)) % 1000000;
+            HMACSHA1 hmac = new HMACSHA1(key);
+            byte[] hash = hmac.ComputeHash(dataBytes);
+            int offset = hash[hash.Length - 1] & 0xf;
+            int value = ((hash[offset] & 0x7f) << 24
+                            | (hash[offset + 1] & 0xff) << 16
+                            | (hash[offset + 2] & 0xff) << 8
+                            | (hash[offset + 3] & 0xff)) % 1000000;
 
             return value;
         }
@@ -1573,7 +1573,7 @@ namespace Infiniti.MvcControllers
             Intelledox.Model.User userModel = UserController.FindUserByUsername(businessUnitGuid, userNameClaim.Value);
             Intelledox.Model.AddressBookItem addressBookItem;
             Intelledox.DataObjects.User endUser = new Intelledox.DataObjects.User();
-            bool existsLicenseLimit = false;
+            bool exceedsLicenseLimit = false;
 
             // Create New User if not exists
             if (userModel == null)
@@ -1586,7 +1586,7 @@ namespace Infiniti.MvcControllers
                 endUser.WinNTUser = true;
                 endUser.BusinessUnitGuid = businessUnitGuid;
                 endUser.AddressId = addressBookItem.AddressId;
-                endUser.Update(ref existsLicenseLimit);
+                endUser.Update(ref exceedsLicenseLimit);
 
                 userModel = UserController.FindUserByUsername(
                     businessUnitGuid, userNameClaim.Value);
@@ -1630,7 +1630,7 @@ namespace Infiniti.MvcControllers
                 addressBookItem.PhoneNumber = identity.FindFirstValue("phone_number");
             }
             UpdateUserProfileClaims(endUser, addressBookItem, identity, profileMap);
-            endUser.Update(ref existsLicenseLimit);
+            endUser.Update(ref exceedsLicenseLimit);
             AddressController.Update(addressBookItem);
 
             // synchronising claims based roles
@@ -1679,9 +1679,9 @@ namespace Infiniti.MvcControllers
                 foreach (Claim roleClaim in roleClaims)
                 {
                     bool found = false;
-                    foreach (object i in userRoles)
+                    foreach (Intelledox.DataObjects.Role role in userRoles)
                     {
-                        if (string.Equals(((Intelledox.Model.Role)i).Description, roleClaim.Value, StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(role.Description, roleClaim.Value, StringComparison.OrdinalIgnoreCase))
                         {
                             found = true;
                             break;
@@ -1877,14 +1877,14 @@ namespace Infiniti.MvcControllers
                             if (field.ValidationType == ValidationType.Date)
                             {
                                 DateTime tmpDate;
-                                if (DateTime.TryParse((value), out tmpDate))
+                                if (DateTime.TryParse(value, out tmpDate))
                                 {
                                     dataValue = tmpDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                                 }
                             }
                             else
                             {
-                                dataValue = value.ToString();
+                                dataValue = value;
                             }
                         }
 
