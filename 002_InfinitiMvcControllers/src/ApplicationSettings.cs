@@ -95,7 +95,7 @@ namespace Infiniti.MvcControllers
         public static string Conn => @"Provider=SQLOLEDB.1;" + SqlConn;
 
         /// <summary>
-        /// SQL Connection stirng
+        /// SQL Connection string
         /// </summary>
         public static string SqlConn => ServiceLocator.Current.GetInstance<IConfigurationRoot>().GetConnectionString("DefaultConnection");
         #endregion
@@ -189,9 +189,9 @@ namespace Infiniti.MvcControllers
             get
             {
                 // Only "1" or "True" (any case) enables this; a missing key gives false.
-                string allowTimout = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:AllowTimeout"];
+                string allowTimeout = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:AllowTimeout"];
 
-                if (string.Equals(allowTimout, @"1") || string.Equals(allowTimout, "True", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(allowTimeout, @"1") || string.Equals(allowTimeout, "True", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
@@ -238,8 +238,7 @@ namespace Infiniti.MvcControllers
         /// <returns></returns>
         public static ActionResult HomePageResultScript(string basePath, string message)
         {
-            string defaultPageURL = DefaultPageURL(basePath);
-            return(RedirectScript(defaultPageURL, message));
+            return RedirectScript(DefaultPageURL(basePath), message);
         }
         
         /// <summary>
@@ -305,8 +304,8 @@ namespace Infiniti.MvcControllers
         public static string ThemeCss(string webPath)
         {
             var businessUnit = UserSettings.BusinessUnit.ToString();
-            var _themeName = GetThemeName();
-            var key = businessUnit + _themeName;
+            var themeName = GetThemeName();
+            var key = businessUnit + themeName;
 
             // The first check skips the lock on a cache hit. The second check, inside the lock,
             // stops two threads from building the same entry.
@@ -318,12 +317,12 @@ namespace Infiniti.MvcControllers
                     {
                         // A missing theme folder makes Directory.GetFiles throw. A folder with no
                         // .css files caches an empty string.
-                        var physicalPath = HttpContext.Current.Server.MapPath("~") + @"\App_Themes\" + _themeName;
+                        var physicalPath = HttpContext.Current.Server.MapPath("~") + @"\App_Themes\" + themeName;
                         var output = "";
                         foreach (string file in Directory.GetFiles(physicalPath, "*.css"))
                         {
                             // One link tag per stylesheet. webPath is expected to end with "/".
-                            output += "<link href=\"" + webPath + "App_Themes/" + _themeName + "/" + Path.GetFileName(file) + "\" type=\"text/css\" rel=\"stylesheet\" />";
+                            output += "<link href=\"" + webPath + "App_Themes/" + themeName + "/" + Path.GetFileName(file) + "\" type=\"text/css\" rel=\"stylesheet\" />";
                         }
                         
                         m_ThemeCss.TryAdd(key, output);
@@ -344,9 +343,9 @@ namespace Infiniti.MvcControllers
             get
             {
                 var businessUnit = UserSettings.BusinessUnit.ToString();
-                var _themeName = GetThemeName();
+                var themeName = GetThemeName();
 
-                var key = businessUnit + _themeName;
+                var key = businessUnit + themeName;
 
                 lock (m_ThemePageTitle)
                 {
@@ -367,26 +366,23 @@ namespace Infiniti.MvcControllers
                     }
                     
 
-                    if (!m_ThemePageTitle.ContainsKey(key)&& !m_ThemePageTitle.ContainsKey(key))
+                    if (!m_ThemePageTitle.ContainsKey(key))
                     {
                         // This default is used when there is no theme or no PageTitle section.
                         string output = "Cybevex Infiniti";
-                        if (!string.IsNullOrEmpty(_themeName))
+                        if (!string.IsNullOrEmpty(themeName))
                         {
-                            string pageTitle = GetThemeSection(_themeName, "PageTitle");
-                            int value = 0;
+                            string pageTitle = GetThemeSection(themeName, "PageTitle");
                             if (!string.IsNullOrEmpty(pageTitle))
                             {
                                 // Old form: the title is in a text= attribute of the opening tag;
                                 // +6 skips past text=". Example: <asp:Label SkinId="PageTitle"
                                 // text="Acme" /> gives "Acme".
-                                value = pageTitle.IndexOf('>');
-                                if (pageTitle.Substring(0, value).IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) > -1)
+                                var valueStartIndex = pageTitle.IndexOf('>');
+                                if (pageTitle.Substring(0, valueStartIndex).IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) > -1)
                                 {
-                                    var text = null as string;
-                                    var textIntegerStart = 0;
-                                    textIntegerStart = pageTitle.IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) + 6;
-                                    text = pageTitle.Substring(textIntegerStart, pageTitle.Length - textIntegerStart);
+                                    var textStart = pageTitle.IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) + 6;
+                                    var text = pageTitle.Substring(textStart, pageTitle.Length - textStart);
                                     output = text.Substring(0, text.IndexOf("\""));
                                 }
                                 else
@@ -413,8 +409,7 @@ namespace Infiniti.MvcControllers
         {
             get
             {
-                var key = "LoginBeforeSkin";
-                return GetThemeProperty(m_ThemeLoginBefore, key);
+                return GetThemeProperty(m_ThemeLoginBefore, "LoginBeforeSkin");
             } 
         }
 
@@ -422,8 +417,7 @@ namespace Infiniti.MvcControllers
         {
             get
             {
-                var key = "LoginAfterSkin";            
-                return GetThemeProperty(m_ThemeLoginAfter, key);     
+                return GetThemeProperty(m_ThemeLoginAfter, "LoginAfterSkin");
             }
         }
 
@@ -474,12 +468,10 @@ namespace Infiniti.MvcControllers
                                 var valueStartIndex = themeSection.IndexOf('>');
                                 if (themeSection.Substring(0, valueStartIndex).IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) > -1)
                                 {
-                                    var text = null as string;
-                                    var textIntegerStart = 0;
                                     // +6 skips past text=". The value runs up to the next double
                                     // quote.
-                                    textIntegerStart = themeSection.IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) + 6;
-                                    text = themeSection.Substring(textIntegerStart, themeSection.Length - textIntegerStart);
+                                    var textStart = themeSection.IndexOf(@"text=", StringComparison.OrdinalIgnoreCase) + 6;
+                                    var text = themeSection.Substring(textStart, themeSection.Length - textStart);
                                     output = text.Substring(0, text.IndexOf("\""));
                                 }
                                 else
@@ -525,25 +517,20 @@ namespace Infiniti.MvcControllers
         private static string GetThemeSection(string themeName, string skinId)
         {
             var physicalPath = HttpContext.Current.Server.MapPath("~") + @"\App_Themes\" + themeName;
-            var content = null as string;
-            int valueStart = 0;
-            int tagStart = 0;
-            int tagClose = 0;
-            var files = null as string[];
 
             // Only the first .skin file returned is read; any other skin files are ignored. A
             // missing folder throws.
-            files = Directory.GetFiles(physicalPath, "*.skin");
+            var files = Directory.GetFiles(physicalPath, "*.skin");
             if (files.Length > 0)
             {
-                content = File.ReadAllText(files[0]);
+                var content = File.ReadAllText(files[0]);
                 // The match ignores case but needs exactly SkinId="name" with double quotes.
-                valueStart = content.IndexOf("SkinId=\"" + skinId + "\"", StringComparison.OrdinalIgnoreCase);
+                var valueStart = content.IndexOf("SkinId=\"" + skinId + "\"", StringComparison.OrdinalIgnoreCase);
                 if (valueStart > -1)
                 {
                     // Steps back to the "<" that opens the tag holding the SkinId.
-                    tagStart = content.Substring(0, valueStart).LastIndexOf(@"<");
-                    tagClose = content.IndexOf(@"/>", tagStart);
+                    var tagStart = content.Substring(0, valueStart).LastIndexOf(@"<");
+                    var tagClose = content.IndexOf(@"/>", tagStart);
                     if (tagClose > -1)
                     {
                         // A "/>" counts only if no other tag starts before it. Otherwise it
@@ -594,17 +581,17 @@ namespace Infiniti.MvcControllers
             {
                 // A configured URL gets a trailing "/" added. The fallback from global options is
                 // returned as it comes.
-                string prevURL = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:ManageURL"];
-                if (string.IsNullOrEmpty(prevURL))
+                string manageURL = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:ManageURL"];
+                if (string.IsNullOrEmpty(manageURL))
                 {
-                    prevURL = GlobalOptionsController.GetManageUrl(UserSettings.BusinessUnit, false, true);
+                    manageURL = GlobalOptionsController.GetManageUrl(UserSettings.BusinessUnit, false, true);
                 }
-                else if (!prevURL.EndsWith("/"))
+                else if (!manageURL.EndsWith("/"))
                 {
-                    prevURL += "/";
+                    manageURL += "/";
                 }
 
-                return prevURL;
+                return manageURL;
             }
         }
 
@@ -615,16 +602,16 @@ namespace Infiniti.MvcControllers
         {
             get
             {
-                string prevURL = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:ProduceURL"];
-                if (string.IsNullOrEmpty(prevURL))
+                string produceURL = ServiceLocator.Current.GetInstance<IConfigurationRoot>()["AppSettings:ProduceURL"];
+                if (string.IsNullOrEmpty(produceURL))
                 {
-                    prevURL = GlobalOptionsController.GetProduceUrl(UserSettings.BusinessUnit, false, true);
-                } else if (!prevURL.EndsWith("/"))
+                    produceURL = GlobalOptionsController.GetProduceUrl(UserSettings.BusinessUnit, false, true);
+                } else if (!produceURL.EndsWith("/"))
                 {
-                    prevURL += "/";
+                    produceURL += "/";
                 }
 
-                return prevURL;
+                return produceURL;
             }
         }
 
