@@ -26,12 +26,12 @@ namespace Infiniti.MvcControllers
         {
             m_Logger = NLog.LogManager.GetCurrentClassLogger(); //fetch the instance here!
 
-            dynamic config = NLog.LogManager.Configuration;
+            var config = NLog.LogManager.Configuration;
 
             // The NLog config must hold a target named "Logger" that is a DatabaseTarget, or the
             // cast throws. Its connection string is replaced with the app's SQL connection.
-            dynamic fileTarget = (NLog.Targets.DatabaseTarget)config.FindTargetByName("Logger");
-            fileTarget.ConnectionString = ApplicationSettings.SqlConn;
+            var databaseTarget = (NLog.Targets.DatabaseTarget)config.FindTargetByName("Logger");
+            databaseTarget.ConnectionString = ApplicationSettings.SqlConn;
 
             // tell NLog to reload the configuration
             NLog.LogManager.ReconfigExistingLoggers();

@@ -20,7 +20,7 @@ namespace Infiniti.MvcControllers
             // treated as duplicates.
             Claim timestampClaim = ClaimsPrincipal.Current.FindFirst("Timestamp");
             if (timestampClaim != null && timestampClaim.Value != null && timestampClaim.Value != string.Empty)
-                {
+            {
                 // This is a claims-authenticated user. Check the timestamp
 
                 Guid userGUID = UserSettings.UserGuid;

@@ -68,7 +68,7 @@ namespace Infiniti.MvcControllers
             {
                 // Throws if the UserId claim is missing or not an integer, so call only for a
                 // signed-in user.
-                return (Int32.Parse(ClaimsPrincipal.Current.FindFirst("UserId").Value));
+                return Int32.Parse(ClaimsPrincipal.Current.FindFirst("UserId").Value);
             }
         }
 

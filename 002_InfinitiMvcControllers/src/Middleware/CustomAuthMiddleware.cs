@@ -27,7 +27,7 @@ namespace Infiniti.MvcControllers.Middleware
 
         public async override Task Invoke(IOwinContext context)
         {
-            var listenerContext = (HttpContextWrapper)context.Environment["System.Web.HttpContextBase"];
+            var httpContext = (HttpContextWrapper)context.Environment["System.Web.HttpContextBase"];
 
             var extensions = ExtensionService.GetIdentities();
             foreach (var loginExtension in extensions)
@@ -42,20 +42,20 @@ namespace Infiniti.MvcControllers.Middleware
                 }
                 else if (result.RequestAction == RequestAction.Redirect)
                 {
-                    listenerContext.Response.Redirect(result.RedirectUrl, false);
+                    httpContext.Response.Redirect(result.RedirectUrl, false);
                     return;
                 }
                 else if (result.RequestAction == RequestAction.Unauthenticated)
                 {
-                    listenerContext.Response.StatusCode = 401;
+                    httpContext.Response.StatusCode = 401;
                     return;
                 }
                 else
                 {
                     if (result.LoginIdentity != null)
                     {
-                        var redirectUrl = string.IsNullOrEmpty(result.RedirectUrl) ? listenerContext.Request.QueryString["returnUrl"] : result.RedirectUrl;
-                        RedirectIdentity(listenerContext, result.LoginIdentity, redirectUrl);
+                        var redirectUrl = string.IsNullOrEmpty(result.RedirectUrl) ? httpContext.Request.QueryString["returnUrl"] : result.RedirectUrl;
+                        RedirectIdentity(httpContext, result.LoginIdentity, redirectUrl);
                         return;
                     }
                 }
@@ -64,22 +64,22 @@ namespace Infiniti.MvcControllers.Middleware
             // Extensions only get a second chance once the downstream pipeline has answered 401,
             // so pages that succeed are left untouched.
             await this.Next.Invoke(context);
-            if (listenerContext.Response.StatusCode == 401)
+            if (httpContext.Response.StatusCode == 401)
             {
                 foreach (var loginExtension in extensions)
                 {
                     var result = await loginExtension.ProcessUnauthenticatedResponseAsync();
                     if (result.ResponseAction == ResponseAction.Redirect)
                     {
-                        listenerContext.Response.Redirect(result.RedirectUrl, false);
+                        httpContext.Response.Redirect(result.RedirectUrl, false);
                         return;
                     }
                     else if (result.LoginIdentity != null)
                     {
                         // This is possibly the last enabled login page
                         // so redirect now
-                        var redirectUrl = string.IsNullOrEmpty(result.RedirectUrl) ? listenerContext.Request.QueryString["returnUrl"] : result.RedirectUrl;
-                        RedirectIdentity(listenerContext, result.LoginIdentity, redirectUrl);
+                        var redirectUrl = string.IsNullOrEmpty(result.RedirectUrl) ? httpContext.Request.QueryString["returnUrl"] : result.RedirectUrl;
+                        RedirectIdentity(httpContext, result.LoginIdentity, redirectUrl);
                         return;
                     }
                 }

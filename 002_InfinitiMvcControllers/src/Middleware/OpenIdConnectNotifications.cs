@@ -25,7 +25,7 @@ namespace Infiniti.MvcControllers.Middleware
         public static Task SecurityTokenValidated(SecurityTokenValidatedNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions> context)
         {
             var ident = context.AuthenticationTicket.Identity;
-            var listenerContext = (HttpContextWrapper)context.OwinContext.Environment["System.Web.HttpContextBase"];
+            var httpContext = (HttpContextWrapper)context.OwinContext.Environment["System.Web.HttpContextBase"];
 
             if (!string.IsNullOrEmpty(context.ProtocolMessage.AccessToken))
             {
@@ -35,7 +35,7 @@ namespace Infiniti.MvcControllers.Middleware
             // When the sign-in succeeds, the temporary login cookies are expired a day in the past
             // so the browser drops them. Otherwise HandleResponse stops the middleware from
             // issuing its own sign-in.
-            if (AccountController.ClaimsTransformAndLogin(ident, "", listenerContext))
+            if (AccountController.ClaimsTransformAndLogin(ident, "", httpContext))
             {
                 Intelledox.Auth.SessionProperties.ClearSessionCookie();
 

@@ -15,14 +15,14 @@ namespace Infiniti.MvcControllers.Middleware
 
         public async override Task Invoke(IOwinContext context)
         {
-            var listenerContext = (HttpContextWrapper)context.Environment["System.Web.HttpContextBase"];
+            var httpContext = (HttpContextWrapper)context.Environment["System.Web.HttpContextBase"];
 
-            if (!listenerContext.Request.IsAuthenticated)
+            if (!httpContext.Request.IsAuthenticated)
             {
-                if (listenerContext.Request.Path.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) ||
-                    listenerContext.Request.Path.EndsWith(".ashx", StringComparison.OrdinalIgnoreCase))
+                if (httpContext.Request.Path.EndsWith(".aspx", StringComparison.OrdinalIgnoreCase) ||
+                    httpContext.Request.Path.EndsWith(".ashx", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (listenerContext.Request.Path.IndexOf("weblogin.aspx", StringComparison.OrdinalIgnoreCase) == -1)
+                    if (httpContext.Request.Path.IndexOf("weblogin.aspx", StringComparison.OrdinalIgnoreCase) == -1)
                     {
                         context.Response.StatusCode = 401;
                         return;
