@@ -32,10 +32,10 @@ namespace Security.Tests
             var bin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             var root = bin.Parent.Parent.Parent.Parent.FullName;
             var build = bin.Parent.Name + "/" + bin.Name;
-            Start(root, "stubs/WebHost/bin/" + build + "/WebHost.exe", "004_InfinitiWeb " + Address + "/");
+            Start(root, "stubs/WebHost/bin/" + build + "/WebHost.exe", "Infiniti.Web " + Address + "/");
             Start(root, "stubs/IdentityProvider/bin/" + build + "/IdentityProvider.exe",
                 "http://localhost:8090/ \"a local client secret of at least 32 characters\"");
-            MailFolder = Path.Combine(root, "004_InfinitiWeb", "App_Data", "Mail");
+            MailFolder = Path.Combine(root, "Infiniti.Web", "App_Data", "Mail");
             for (int i = 0; !Answers(); i++)
             {
                 if (i == 120)
